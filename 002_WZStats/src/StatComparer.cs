@@ -6,20 +6,8 @@ using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
 using System.Drawing;
-using DevExpress.Utils;
-using DevExpress.Data;
-using DevExpress.Data.Filtering;
-using DevExpress.Data.Linq;
-using DevExpress.Data.Linq.Helpers;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
-using DevExpress.XtraEditors.Repository;
-using DevExpress.XtraGrid;
-using DevExpress.XtraGrid.Columns;
-using DevExpress.XtraGrid.Views.Grid;
-using DevExpress.XtraGrid.Views.Grid.ViewInfo;
-using DevExpress.XtraNavBar;
-using DevExpress.XtraTreeList;
 using WZStats;
 using WZStats_freecode;
 
@@ -88,10 +76,10 @@ namespace WZStats
                 WZStats_freecode.StatMetadata meta1 = new WZStats_freecode.StatMetadata();
                 meta1.Load("stats_metadata.csv");
                 WZStats_freecode.Stats s1 = new WZStats_freecode.Stats("filelist.csv", "stats_metadata.csv",this);
-                s1.Load(buttonEdit1.Text,  WZStats_freecode.Stats.LoadMode.MainInformation);
+                s1.Load(buttonEdit1.Text,  WZStats_freecode.Stats.LoadMode.OpenProject);
 
                 WZStats_freecode.Stats s2 = new WZStats_freecode.Stats("filelist.csv", "stats_metadata.csv", this);
-                s2.Load(buttonEdit2.Text, WZStats_freecode.Stats.LoadMode.MainInformation);
+                s2.Load(buttonEdit2.Text, WZStats_freecode.Stats.LoadMode.OpenProject);
 
                 // The spin edit allows 0 to 100; 0 turns the percent filter off.
                 double trans_percent = Convert.ToDouble(edPercent.Value);

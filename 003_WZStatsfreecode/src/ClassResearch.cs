@@ -72,7 +72,7 @@ namespace WZStats_freecode
         /// equal to itemCode. The first match wins, so a structure code shadows a component or
         /// research with the same code.
         /// </summary>
-        DataRow ResearchRow(string itemCode)
+        public DataRow ResearchRow(string itemCode)
         {
             if (!stats.FileList["research.txt"].Loaded)
             {

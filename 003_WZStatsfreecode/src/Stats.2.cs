@@ -309,18 +309,7 @@ namespace WZStats_freecode
             if (!stats.FileList.ContainsKey("prresearch.txt")) { return result_tree; }
             if (!stats.FileList["prresearch.txt"].Loaded) { return result_tree; }
 
-
-           
-               
-                var prerequest = stats.FileList["prresearch.txt"].data.Columns[0];
-                
-                var parent = stats.FileList["prresearch.txt"].data.Columns[0];
-                var sons = stats.FileList["research.txt"].data.Columns["Code"];
-
-                var parentRelation = new DataRelation("ParentSonRel", parent, prerequest);
-                var preresearch = new DataRelation("PreResRel", sons, prerequest);
-
-                return result_tree;
+            return new ClassResearch(stats).MakeResTreeForItem(item_code);
         }
 
         public int SumResearchPoints(string item_code, string statfile = "")
@@ -328,12 +317,12 @@ namespace WZStats_freecode
             GetRequiredResearch(item_code, statfile);
 
             DataTable research_tab = stats.FileList["research.txt"].data;
-            return 0;
+            return new ClassResearch(stats).ComputeResearchPoints(item_code);
         }
 
         public DataRow GetRequiredResearch(string item_code, string statfile)
         {
-            return null;
+            return new ClassResearch(stats).ResearchRow(item_code);
         }
 
     }

@@ -117,7 +117,7 @@ namespace WZStats_freecode
 			}
 
 			statfields = new StatMetadata();
-			statfields.Load("stats_metadata.csv");
+			statfields.Load(StatsMetadata_filename);
 			wzfileinfo = new WZFileInfo(this);
 
 			// fill codefunction_researchpoints routine
@@ -357,8 +357,8 @@ namespace WZStats_freecode
 				catch(Exception e)
 				{
 					// The file did not pass the zip check.
-					string ext = file_or_dir_name.Substring(file_or_dir_name.Length - 3, 3).ToLower();
-					if (ext == ".wz" && ext == ".crab")
+					string ext = Path.GetExtension(file_or_dir_name).ToLower();
+					if (ext == ".wz" || ext == ".crab")
 					{
 						// file has zip archive extension -> throw
 						PrLog.Enqueue("Error: found currupt archive or wrong file format. Files with extension .wz or .crab should have zip archive format");
@@ -374,6 +374,8 @@ namespace WZStats_freecode
 
 						if (loadMode == LoadMode.LoadIntoProject)
 							FileList[foundFileName].state = FileState.LoadedAndReplaced; 
+
+						StartFileLogging(foundFileName);
 
 						PrLog.Enqueue("Found text file which fits to format of: " + foundFileName);
 						PrLog.Enqueue("LOAD END: Succesfully loaded text file " + foundFileName);
@@ -1066,10 +1068,10 @@ line={3}", filename, i, fields.Length, line);
 		{
 			if (fileType == StorageType.WzFile)
 			{
-				if (sourcewzfile != "" && sourcewzfile != wzfilename) File.Copy(sourcewzfile, wzfilename);
-
 				// Archives are always saved with the .crab extension.
 				if (!Regex.IsMatch(wzfilename, @".+\.crab$")) wzfilename += ".crab";
+
+				if (sourcewzfile != "" && sourcewzfile != wzfilename) File.Copy(sourcewzfile, wzfilename);
 			}
 
 			pv_Save(wzfilename, false, fileType);
@@ -1157,7 +1159,8 @@ line={3}", filename, i, fields.Length, line);
 
 		public StringBuilder SaveIniFile(string filename)
 		{
-			string fields_Query = string.Format("filename = '{0}' AND ExpressionType<>'{1}'", filename, StatMetadata.GetExType(StatMetadata.ExType.CodeFunction));
+			// The metadata is keyed by the .txt name, as in SelectFields.
+			string fields_Query = string.Format("filename = '{0}' AND ExpressionType<>'{1}'", filename.Replace(".ini", ".txt"), StatMetadata.GetExType(StatMetadata.ExType.CodeFunction));
 			DataRow[] fields = statfields.data.Select(fields_Query);
 
 			int fields_CaptionIndex = statfields.data.Columns.IndexOf("Caption");
@@ -1251,7 +1254,7 @@ line={3}", filename, i, fields.Length, line);
 
 				int i = zip.Entries.Count;
 			}
-			else
+			else if (fileType == StorageType.DataDirectory)
 			{
 				filenames = Directory.GetFiles(file_or_dir_name, "*.*", SearchOption.AllDirectories);
 				Array.Sort(filenames);
@@ -1567,7 +1570,8 @@ line={3}", filename, i, fields.Length, line);
 		public bool CheckLinks(out string ErrorMessages)
 		{
 			ErrorMessages = "";
-			return true;
+			foreach (DataRow finding in CheckStats().Rows) ErrorMessages += finding["Text"] + "\r\n";
+			return ErrorMessages == "";
 		}
 
 		public DataTable CheckStats()
