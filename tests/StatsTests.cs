@@ -189,6 +189,8 @@ namespace WZStats.Tests
             string crab = TestData.StandardArchive(Path.Combine(TestData.NewDir(), "set.crab"));
             Stats stats = TestData.Open(crab);
             DataTable research = stats.FileList["research.txt"].data;
+            // The code-function results are never logged.
+            stats.CodeFunctions_PerformForcedCalculations();
             Assert.False(stats.DataWasModified());
 
             // A name edit alone writes the names file and leaves the stat file as it was.
@@ -205,10 +207,7 @@ namespace WZStats.Tests
             Assert.False(stats.DataWasModified());
             Assert.Contains("R-A,120,0", TestData.Entry(crab, "stats/research.txt"));
 
-            DataRow added = research.NewRow();
-            added["Code"] = "R-E";
-            added["Research points"] = 5;
-            research.Rows.Add(added);
+            research.Rows.Add("R-E", 5);
             Assert.True(stats.DataWasModified());
             stats.Save(crab);
             Assert.Contains("R-E,5,", TestData.Entry(crab, "stats/research.txt"));
@@ -219,6 +218,9 @@ namespace WZStats.Tests
             Assert.False(stats.DataWasModified());
             Assert.DoesNotContain("R-B,50", TestData.Entry(crab, "stats/research.txt"));
             Assert.DoesNotContain("R-B,R-A", TestData.Entry(crab, "stats/prresearch.txt"));
+
+            stats.Load(crab, Stats.LoadMode.OpenProject);
+            Assert.False(stats.DataWasModified());
         }
 
         [Fact]
@@ -238,6 +240,11 @@ namespace WZStats.Tests
             string saved = Path.Combine(dir, "saved.csv");
             metadata.Save(saved);
             Assert.Equal(File.ReadAllLines(TestData.Metadata), File.ReadAllLines(saved));
+
+            // The stats library reads the metadata file that it is given.
+            string edited = Path.Combine(dir, "edited.csv");
+            File.WriteAllText(edited, File.ReadAllText(TestData.Metadata).Replace(",Research points,", ",Points,"));
+            Assert.Equal("Points", new Stats(TestData.FileList, edited, new NoLoadingPanel()).statfields.SelectFields("research.txt")[1]["Caption"]);
 
             string shortLine = Path.Combine(dir, "short.csv");
             File.WriteAllText(shortLine, "research.txt,researchID,string\n");

@@ -4,14 +4,14 @@ using System.Windows.Forms;
 namespace WZStats
 {
     /// <summary>
-    /// The small wait form that StatComparer.ShowLoadingPanel shows while stats are loaded and compared.
+    /// The small wait form that StatComparer.ShowLoadingPanel shows while work is in progress.
     /// </summary>
     public class WaitForm1 : Form
     {
         public WaitForm1()
         {
             Label label = new Label();
-            label.Text = "Please wait: loading and comparing stats...";
+            label.Text = "Please wait: work is in progress...";
             label.TextAlign = ContentAlignment.MiddleCenter;
             label.Dock = DockStyle.Fill;
             Controls.Add(label);
