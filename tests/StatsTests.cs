@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Ionic.Zip;
 using WZStats_freecode;
 using Xunit;
 
@@ -31,7 +32,8 @@ namespace WZStats.Tests
 
             string folder = Path.Combine(dir, "unpacked");
             Directory.CreateDirectory(Path.Combine(folder, "stats"));
-            File.WriteAllText(Path.Combine(folder, "stats", "research.txt"), TestData.Research);
+            // The last row has no line break after it.
+            File.WriteAllText(Path.Combine(folder, "stats", "research.txt"), TestData.Research.TrimEnd());
             Stats fromFolder = TestData.Open(folder);
             Assert.Equal(Stats.StorageType.DataDirectory, fromFolder.StatStorageType);
             Assert.Equal(4, fromFolder.FileList["research.txt"].data.Rows.Count);
@@ -42,6 +44,12 @@ namespace WZStats.Tests
             Stats fromText = TestData.Open(text);
             Assert.Equal(Stats.StorageType.TxtFile, fromText.StatStorageType);
             Assert.Equal(4, fromText.FileList["prresearch.txt"].data.Rows.Count);
+
+            // Loaded into a project, the text replaces its own table and leaves the formats tried before it.
+            fromArchive.Load(text, Stats.LoadMode.LoadIntoProject);
+            Assert.Same(research, fromArchive.FileList["research.txt"].data);
+            Assert.Equal(4, research.Rows.Count);
+            Assert.Equal(4, fromArchive.FileList["prresearch.txt"].data.Rows.Count);
         }
 
         [Fact]
@@ -110,6 +118,12 @@ namespace WZStats.Tests
             string mod = TestData.Zip(Path.Combine(dir, "mod.wz"), "stats/research.txt", "R-A,500,0\r\n",
                 "messages/names.txt", "R-A _(\"Modded alpha\")\r\n", "texpages/page.txt", "art",
                 "multiplay/maps/4c-rush.gam", "map", "4c-Rush.xplayers.lev", "level Sk-Rush-T1\r\n");
+            byte[] picture = { 0x89, 0x50, 0x4E, 0x47, 0xFF, 0x00, 0xD8 };
+            using (ZipFile zip = ZipFile.Read(mod))
+            {
+                zip.AddEntry("texpages/page.png", picture);
+                zip.Save();
+            }
             Stats stats = TestData.Open(project);
 
             stats.LoadMod(mod, project);
@@ -118,6 +132,12 @@ namespace WZStats.Tests
             Assert.Equal("R-A\t_(\"Modded alpha\")\n", TestData.Entry(project, "messages/names.txt"));
             Assert.Equal(TestData.Prresearch, TestData.Entry(project, "stats/prresearch.txt"));
             Assert.Equal("art", TestData.Entry(project, "texpages/page.txt"));
+            using (ZipFile zip = ZipFile.Read(project))
+            using (MemoryStream copied = new MemoryStream())
+            {
+                zip["texpages/page.png"].Extract(copied);
+                Assert.Equal(picture, copied.ToArray());
+            }
             Assert.Null(TestData.Entry(project, "multiplay/maps/4c-rush.gam"));
             Assert.Null(TestData.Entry(project, "4c-Rush.xplayers.lev"));
         }

@@ -193,7 +193,7 @@ namespace WZStats
                                     // above 0, both values parse as int and the old value is not
                                     // 0. Integer division truncates: old 200, new 210 gives
                                     // 10*100/200 = 5, hidden at 10 percent.
-                                    if ((trans_percent > 0) && int.TryParse(f1[0][c].ToString(), out result_int1) && int.TryParse(dr2[c].ToString(), out result_int2) && (result_int1 != 0) && (((Math.Abs(result_int2 - result_int1) * 100) / result_int1) < trans_percent))
+                                    if ((trans_percent > 0) && int.TryParse(f1[0][c].ToString(), out result_int1) && int.TryParse(dr2[c].ToString(), out result_int2) && (result_int1 != 0) && (((Math.Abs(result_int2 - result_int1) * 100) / Math.Abs(result_int1)) < trans_percent))
                                     {
                                         //точность процентов
                                     }

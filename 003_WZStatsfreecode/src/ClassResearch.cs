@@ -227,7 +227,8 @@ namespace WZStats_freecode
         /// </summary>
         List<DataRow> ResearchPrerequisites_asTree(DataRow ResearchRow, DataTable ResTree, ref Int32 ID)
         {
-            if (recursion_counter > 2000) { return null; }
+            // Past the cap the ID is still advanced, so the next sibling gets an ID of its own.
+            if (recursion_counter > 2000) { ID++; return null; }
             recursion_counter++;
 
             Int32 ParentID = ID;

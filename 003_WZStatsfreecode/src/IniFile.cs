@@ -28,7 +28,7 @@ namespace WZStats_freecode
 			{
 				//Init FileStream and StreamReader
 				case IniMode.ReadFile:
-					fs = new FileStream(file, FileMode.Open);
+					fs = new FileStream(file, FileMode.Open, FileAccess.Read);
 					sr = new StreamReader(fs);
 					break;
 				//Init StringReader only
@@ -47,6 +47,8 @@ namespace WZStats_freecode
 		public IniSection GetSection()
 		{
 			bool startedGettingValues = false;
+			// Once reading has begun, ReachedEnd peeks no line, so a header held in lastReadLine stays.
+			this.didntStarted = false;
 			IniSection section = null;
 			string s = "";
 			do

@@ -136,6 +136,7 @@ namespace WZStats_freecode
                         {
                             Exception ex = new Exception("Error loading stat files metadata. Filename: " + filename + "\r\n" +
                                "Error: cannot convert value to Int32. Column: " + i + " Row = " + row);
+                            throw ex;
                         }
                     }
                     else            

@@ -107,7 +107,7 @@ namespace WZStats_freecode
 					st.KeyColumns[j] = fieldNum;
 				}
 
-				if (FileList.ContainsValue(st))
+				if (FileList.Values.Any(f => f.path == st.path))
 				{
 					Exception e = new Exception("Loading list of files error: Path of file used more than 1 time " + FilesListcsv_filename + " Both columns in file should have unique values. Row number: " + i.ToString());
 					throw e;
@@ -170,29 +170,34 @@ namespace WZStats_freecode
 			ZipFile modZip = ZipFile.Read(mod_filename);
 			ZipFile cnTZip = ZipFile.Read(current_file);
 
-			foreach (var entry in modZip)
+			try
 			{
-				if (!entry.IsDirectory)
+				foreach (var entry in modZip)
 				{
-					string filename = Path.GetFileName(entry.FileName);
-					// Entries are copied only if they are not stat files, not under
-					// multiplay/maps, and not .lev files. Stats and names were already written by
-					// Save, and map files stay those of the current archive.
-					if (!FileList.ContainsKey(filename) && !Regex.IsMatch(entry.FileName, @"^multiplay.maps.+$") && !Regex.IsMatch(entry.FileName, @".+\.lev$"))
+					if (!entry.IsDirectory)
 					{
-						Ionic.Crc.CrcCalculatorStream stream = entry.OpenReader();
-						StreamReader stream_rdr = new StreamReader(stream);
-						// Entries are copied as text through a StreamReader, so binary entries are
-						// re-encoded as strings.
-						string mod_file_content = stream_rdr.ReadToEnd();
-						cnTZip.UpdateEntry(entry.FileName, mod_file_content);
+						string filename = Path.GetFileName(entry.FileName);
+						// Entries are copied only if they are not stat files, not under
+						// multiplay/maps, and not .lev files. Stats and names were already written by
+						// Save, and map files stay those of the current archive.
+						if (!FileList.ContainsKey(filename) && !Regex.IsMatch(entry.FileName, @"^multiplay.maps.+$") && !Regex.IsMatch(entry.FileName, @".+\.lev$"))
+						{
+							Ionic.Crc.CrcCalculatorStream stream = entry.OpenReader();
+							// Entries are copied as bytes, so graphics and other binary entries stay
+							// as they are.
+							MemoryStream mod_file_content = new MemoryStream();
+							stream.CopyTo(mod_file_content);
+							cnTZip.UpdateEntry(entry.FileName, mod_file_content.ToArray());
+						}
 					}
 				}
+				cnTZip.Save();
 			}
-			cnTZip.Save();
-
-			modZip.Dispose();
-			cnTZip.Dispose();
+			finally
+			{
+				modZip.Dispose();
+				cnTZip.Dispose();
+			}
 		}
 
 		public bool TryLoadTextFile(string txt_filename, out string foundFileName)
@@ -202,14 +207,17 @@ namespace WZStats_freecode
 
 			// The content is tried against every non-names file format in FileList order. The
 			// first one that parses without throwing wins.
-			foreach (string path in FileList.Keys)
+			foreach (string path in new List<string>(FileList.Keys))
 			{
-				var b = FileList[path];
+				// Each format is tried on a copy of its entry, so a file that does not fit keeps
+				// its table and change log.
+				var tried = FileList[path];
+				var b = tried.PartialCopy();
+				FileList[path] = b;
 				try
 				{
 					if (!FileList[path].IsNames)
 					{
-						// Assigning data through the property clears that file's change log.
 						b.data = new DataTable(path);
 						if (LoadStats(path, file_content, b.HaveHeader))
 						{
@@ -221,6 +229,7 @@ namespace WZStats_freecode
 				}
 				catch
 				{}
+				FileList[path] = tried;
 			}
 
 			return false;
@@ -490,6 +499,7 @@ namespace WZStats_freecode
 					Exception new_e = new Exception(@"Error: loading stat file failed
                                               FileName=" + name + @"
 Error message: " + e.Message);
+					if (zip != null) zip.Dispose();
 					throw new_e;
 				}
 
@@ -946,9 +956,9 @@ Error message: " + e.Message);
 
 			FileList[filename].stored_first_line = "";
 
-			// The last piece after the final line break is never read, so the content is expected
-			// to end with a line break. The empty pieces from "\r\n" are skipped below.
-			for (int i = 0; i < lines.Length - 1; i++)
+			// The piece after the final line break is read too, so a last row without a line break
+			// is kept. The empty pieces from "\r\n" are skipped below.
+			for (int i = 0; i < lines.Length; i++)
 			{
 				string line = lines[i];
 				if (line.Trim() == "") continue;
@@ -1368,6 +1378,7 @@ line={3}", filename, i, fields.Length, line);
 						if (!FileList.ContainsKey(name_filename))
 						{
 							Exception e = new Exception("Error save stats: names file " + name_filename + " not found for stat file " + filename);
+							if (zip != null) zip.Dispose();
 							throw e;
 						}
 
@@ -1378,6 +1389,7 @@ line={3}", filename, i, fields.Length, line);
 						if (!name_file_st.IsNames)
 						{ // names file should be marked as names file
 							Exception e = new Exception("Error save stats: names file " + name_filename + " should have flag 'names' into file table ");
+							if (zip != null) zip.Dispose();
 							throw e;
 						}
 
@@ -1407,15 +1419,15 @@ line={3}", filename, i, fields.Length, line);
 							}
 							else
 							{
-								// Only the first other loaded names file in enumeration order is
-								// checked. A code found there is not added to this names file.
+								// Every other loaded names file is checked. A code found in one of
+								// them is not added to this names file.
 								bool AlreadyContainsInOtherNamefiles = false;
 								foreach (string fname in FileList.Keys)
 								{
 									if (FileList[fname].IsNames && fname != name_filename && FileList[fname].Loaded)
 									{
 										AlreadyContainsInOtherNamefiles = FileList[fname].names_data.ContainsKey(code);
-										break;
+										if (AlreadyContainsInOtherNamefiles) break;
 									}
 								}
 
@@ -2404,37 +2416,49 @@ line={3}", filename, i, fields.Length, line);
 				// make calculation in thread
 				Dictionary<string, Dictionary<int, object>[]> ThUpdateList = new Dictionary<string, Dictionary<int, object>[]>(100);
 
-				foreach ( string filename in ResultingFields.Keys )
+				try
 				{
-					List<string> fieldnames = ResultingFields[ filename ];
-
-					// if file loaded and it hasn't updated list yet
-					if ( stats.FileList[ filename ].Loaded && ( ! ThUpdateList.ContainsKey( filename ) ) )
+					// The tables are read on the context's thread, where the user edits them, so no
+					// edit changes a table while the calculation reads it.
+					context.Send( delegate(object s)
 					{
-						DataTable dt = stats.FileList[ filename ].data;
-						int rowCount = dt.Rows.Count;
-						var updatedDataForFile = new Dictionary<int, object>[ rowCount ];
-
-						for ( int i = 0; i < rowCount; i++ )
+						foreach ( string filename in ResultingFields.Keys )
 						{
-							// The row count was read before the loop; this check guards against
-							// rows removed while the calculation runs off the UI thread.
-							if ( i < dt.Rows.Count )
+							List<string> fieldnames = ResultingFields[ filename ];
+
+							// if file loaded and it hasn't updated list yet
+							if ( stats.FileList[ filename ].Loaded && ( ! ThUpdateList.ContainsKey( filename ) ) )
 							{
-								updatedDataForFile[ i ] = new Dictionary<int, object>();
-								// The function is called once per row. The same value is stored
-								// under every index j, so each destination field of a file
-								// receives the same result.
-								object v = CalculateFuncRef.Invoke( dt.Rows[ i ] );
-								for ( int j = 0; j < fieldnames.Count; j++ )
+								DataTable dt = stats.FileList[ filename ].data;
+								int rowCount = dt.Rows.Count;
+								var updatedDataForFile = new Dictionary<int, object>[ rowCount ];
+
+								for ( int i = 0; i < rowCount; i++ )
 								{
-									updatedDataForFile[ i ].Add( j, v );
+									// The row count was read before the loop; this check guards against
+									// rows removed while the calculation runs.
+									if ( i < dt.Rows.Count )
+									{
+										updatedDataForFile[ i ] = new Dictionary<int, object>();
+										// The function is called once per row. The same value is stored
+										// under every index j, so each destination field of a file
+										// receives the same result.
+										object v = CalculateFuncRef.Invoke( dt.Rows[ i ] );
+										for ( int j = 0; j < fieldnames.Count; j++ )
+										{
+											updatedDataForFile[ i ].Add( j, v );
+										}
+									}
 								}
+
+								ThUpdateList.Add( filename, updatedDataForFile );
 							}
 						}
-
-						ThUpdateList.Add( filename, updatedDataForFile );
-					}
+					}, null );
+				}
+				catch (InvalidAsynchronousStateException)
+				{
+					return;
 				}
 
 				// main thread updating data
